@@ -110,10 +110,9 @@ namespace InstallCmdWrapper
             bool cmdExecuted = false;
             bool driverInstalled = false;
             bool uwpInstalled = false;
-            // CodeBase is a file URI, so the prefix is stripped to get a plain directory path.
-            // Only the "file:\" form left by GetDirectoryName is removed; other URI forms stay
-            // unchanged.
-            string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", "");
+            // CodeBase is a file URI, so it is turned into a local path to get a plain directory
+            // path.
+            string currentDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             //
             // Try install.cmd at top level
@@ -252,7 +251,7 @@ namespace InstallCmdWrapper
         /// </summary>
         static bool IsUWPExist()
         {
-            string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", "");
+            string currentDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             var appxBundleFiles = Directory.GetFiles(currentDir, "*.appxbundle", SearchOption.AllDirectories);
             var msixBundleFiles = Directory.GetFiles(currentDir, "*.msixbundle", SearchOption.AllDirectories);
@@ -263,7 +262,7 @@ namespace InstallCmdWrapper
 
         static bool TryInstallAppx()
         {
-            string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", "");
+            string currentDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             var appxBundleFiles = Directory.GetFiles(currentDir, "*.appxbundle", SearchOption.AllDirectories);
             if (appxBundleFiles.Length == 0)
