@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
 using Xunit;
 
 namespace InstallCmdWrapper.Tests;
@@ -9,6 +10,7 @@ namespace InstallCmdWrapper.Tests;
 /// Mono from another new working folder, with the stand-ins of stubs/ in place, and reads its exit
 /// code (low 8 bits on Linux), console and log files.
 /// </summary>
+[UnsupportedOSPlatform("windows")]
 public sealed class ProgramTests : IDisposable
 {
     private static readonly string Stubs = Path.GetFullPath(Path.Combine(SourceDir(), "..", "..", "stubs"));
