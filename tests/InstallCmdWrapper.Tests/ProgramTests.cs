@@ -74,31 +74,21 @@ public sealed class ProgramTests : IDisposable
         }
     }
 
-    [Fact]
-    public void BundleIsProvisionedWithLicenseAndDependencies()
-    {
-        Write("Apps/Main.appxbundle", "");
-        Write("Apps/Dep.appx", "");
-        Write("Apps/License.xml", "");
-
-        var (exitCode, console) = Run();
-
-        Assert.Equal(0, exitCode);
-        Assert.Contains("|Info|Completed", console);
-        Assert.Matches(@"\nProvisioned \S*/Apps/Main\.appxbundle with license \S*/Apps/License\.xml and dependencies: \S*/Apps/Dep\.appx\n", Log("-Appx"));
-    }
-
     [Theory]
+    [InlineData(new[] { "Main.appxbundle", "Dep.appx" }, @"\nProvisioned \S*/Apps/Main\.appxbundle with license \S*/Apps/License\.xml and dependencies: \S*/Apps/Dep\.appx\n")]
     [InlineData(new[] { "Main.msixbundle", "Dep.appx" }, @"Provisioned \S*/Main\.msixbundle with license \S*/License\.xml and dependencies: \S*/Dep\.appx\n")]
     [InlineData(new[] { "Only.appx" }, @"Provisioned \S*/Only\.appx with license \S*/License\.xml and dependencies:\n")]
-    public void MsixBundleElseALoneAppxIsProvisioned(string[] packages, string provisioned)
+    public void BundleIsProvisionedWithLicenseAndDependencies(string[] packages, string provisioned)
     {
         foreach (var name in packages.Append("License.xml"))
         {
             Write("Apps/" + name, "");
         }
 
-        Assert.Equal(0, Run().ExitCode);
+        var (exitCode, console) = Run();
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("|Info|Completed", console);
         Assert.Matches(provisioned, Log("-Appx"));
     }
 
