@@ -297,16 +297,16 @@ namespace InstallCmdWrapper
             //
             var cmd = new StringBuilder();
             cmd.Append("/Online /Add-ProvisionedAppxPackage ");
-            cmd.AppendFormat(" /PackagePath:\"" + destAppx + "\"");
+            cmd.AppendFormat(" /PackagePath:\"{0}\"", destAppx);
             // Only the first .xml found anywhere under the folder is used as the license. Any
             // other .xml file in the tree could be picked up, depending on the order GetFiles
             // returns.
-            cmd.AppendFormat(" /LicensePath:\"" + xmlFiles[0] + "\"");
+            cmd.AppendFormat(" /LicensePath:\"{0}\"", xmlFiles[0]);
             if (dependenciesAppx != null)
             {
                 foreach (var dependency in dependenciesAppx)
                 {
-                    cmd.AppendFormat(" /dependencypackagepath=\"" + dependency + "\"");
+                    cmd.AppendFormat(" /dependencypackagepath:\"{0}\"", dependency);
                 }
             }
 

@@ -76,7 +76,7 @@ public sealed class ProgramTests : IDisposable
 
     [Theory]
     [InlineData(new[] { "Main.appxbundle", "Dep.appx" }, @"\nProvisioned \S*/Apps/Main\.appxbundle with license \S*/Apps/License\.xml and dependencies: \S*/Apps/Dep\.appx\n")]
-    [InlineData(new[] { "Main.msixbundle", "Dep.appx" }, @"Provisioned \S*/Main\.msixbundle with license \S*/License\.xml and dependencies: \S*/Dep\.appx\n")]
+    [InlineData(new[] { "{6F9619FF-8B86-D011-B42D-00CF4FC964FF}/Main.msixbundle", "Dep.appx" }, @"Provisioned \S*/\{6F9619FF-8B86-D011-B42D-00CF4FC964FF}/Main\.msixbundle with license \S*/License\.xml and dependencies: \S*/Dep\.appx\n")]
     [InlineData(new[] { "Only.appx" }, @"Provisioned \S*/Only\.appx with license \S*/License\.xml and dependencies:\n")]
     public void BundleIsProvisionedWithLicenseAndDependencies(string[] packages, string provisioned)
     {
