@@ -310,7 +310,7 @@ namespace InstallCmdWrapper
                 }
             }
 
-            if (TryExecutePwsh(cmd.ToString()) == false)
+            if (TryExecuteDism(cmd.ToString()) == false)
             {
                 return false;
             }
@@ -319,19 +319,19 @@ namespace InstallCmdWrapper
         }
 
         /// <summary>
-        /// Despite the parameter name, the arguments are passed to dism.exe. A nonzero exit or a
-        /// failure to start returns false.
+        /// The arguments are passed to dism.exe. A nonzero exit or a failure to start returns
+        /// false.
         /// </summary>
-        static bool TryExecutePwsh(string pwsh)
+        static bool TryExecuteDism(string arguments)
         {
-            Logger.Log(Logger.Level.Verbose, "Attempt to execute " + pwsh + "...");
-            Logger.Log(Logger.Level.Verbose, "Appx", "Attempt to execute " + pwsh + "...");
+            Logger.Log(Logger.Level.Verbose, "Attempt to execute " + arguments + "...");
+            Logger.Log(Logger.Level.Verbose, "Appx", "Attempt to execute " + arguments + "...");
 
             string fileName = Logger.GetFileName("Appx");
             var processInfo = new ProcessStartInfo
             {
                 FileName = "dism.exe",
-                Arguments = pwsh + " /LogPath:" + fileName,
+                Arguments = arguments + " /LogPath:" + fileName,
                 CreateNoWindow = true,
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Hidden
