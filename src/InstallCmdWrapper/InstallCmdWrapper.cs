@@ -37,7 +37,7 @@ namespace InstallCmdWrapper
 
             try
             {
-                File.AppendAllLines(GetFileName(""), new string[] { log });
+                File.AppendAllLines(GetFileName(Component.COMMON), new string[] { log });
             }
             catch (Exception)
             {
@@ -325,9 +325,9 @@ namespace InstallCmdWrapper
         static bool TryExecuteDism(string arguments)
         {
             Logger.Log(Logger.Level.Verbose, "Attempt to execute " + arguments + "...");
-            Logger.Log(Logger.Level.Verbose, "Appx", "Attempt to execute " + arguments + "...");
+            Logger.Log(Logger.Level.Verbose, Component.APPX, "Attempt to execute " + arguments + "...");
 
-            string fileName = Logger.GetFileName("Appx");
+            string fileName = Logger.GetFileName(Component.APPX);
             var processInfo = new ProcessStartInfo
             {
                 FileName = "dism.exe",
